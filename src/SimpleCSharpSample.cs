@@ -639,11 +639,11 @@ loglevel=5
                 //Begin to connect asynchronously
                 tcpclient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 tcpclient.BeginConnect(remoteEP, new AsyncCallback(TCPConnectCallback), tcpclient);
-                // This blocks until the connect callback sets the event. If EndConnect throws, the
-                // event is never set and this call does not return.
+                // This blocks until the connect callback sets the event, which it does whether
+                // EndConnect succeeds or throws.
                 tcpconnectDone.WaitOne();
 
-                return true;
+                return tcpclient.Connected;
             }
             catch (Exception ex)
             {
@@ -711,6 +711,7 @@ loglevel=5
             catch (Exception ex)
             {
                 Console.WriteLine("ERROR on TCP connect " + ex.ToString());
+                tcpconnectDone.Set();
             }
         }
 

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SimpleCSharpSample.Tests
@@ -24,6 +25,18 @@ namespace SimpleCSharpSample.Tests
                 h.Send("WPNOTIFICATION,START\r\n");
                 h.WaitFor("SIP STACK STARTED.");
                 Assert.Equal("eStarted", h.State);
+            }
+        }
+
+        [Fact]
+        public void Start_without_server_returns_false_and_reports_the_error()
+        {
+            using (SampleHarness h = new SampleHarness(listen: false))
+            {
+                Task<object> start = Task.Run(() => h.Invoke("Start"));
+                Assert.True(start.Wait(5000), "Start did not return");
+                Assert.False((bool)start.Result);
+                h.WaitFor("ERROR on TCP connect");
             }
         }
 
