@@ -438,20 +438,19 @@ loglevel=5
                     return;
                 }
 
-                // Order matters because matching is by substring. "Registering" and "Registered"
-                // must come before "Register", and "Register" also captures "Register Failed", so
-                // that later branch never runs. Likewise "Call Finished" must precede the
-                // catch-all "Call".
+                // Order matters because matching is by substring. "Registering", "Registered" and
+                // "Register Failed" must come before "Register". Likewise "Call Finished" and
+                // "In Call" must precede the catch-all "Call", which comes after the call tests.
                 if (eventtext.IndexOf("STOP") >= 0)
                     SetState(EState.eStopped);
                 else if (eventtext.IndexOf("Registering") >= 0)
                     SetState(EState.eRegistering);
                 else if (eventtext.IndexOf("Registered") >= 0)
                     SetState(EState.eRegistered);
-                else if (eventtext.IndexOf("Register") >= 0)
-                    SetState(EState.eRegistering);
                 else if (eventtext.IndexOf("Register Failed") >= 0)
                     return;
+                else if (eventtext.IndexOf("Register") >= 0)
+                    SetState(EState.eRegistering);
                 else if (eventtext.IndexOf("Accept") >= 0)
                     return;
                 else if (eventtext.IndexOf("Starting Call") >= 0)
@@ -463,8 +462,6 @@ loglevel=5
                 else if (eventtext.IndexOf("Call Finished") >= 0)
                     SetState(EState.eCallFinished);
                 else if (eventtext.IndexOf("Calling") >= 0)
-                    SetState(EState.eCallInit);
-                else if (eventtext.IndexOf("Call") >= 0)
                     SetState(EState.eCallInit);
                 else if (eventtext.IndexOf("Ringing") >= 0)
                 {
@@ -489,6 +486,8 @@ loglevel=5
                 }
                 else if (eventtext.IndexOf("Hangup") >= 0)
                     SetState(EState.eCallFinished);
+                else if (eventtext.IndexOf("Call") >= 0)
+                    SetState(EState.eCallInit);
                 else if (eventtext.IndexOf("Chat") >= 0)
                 {
                 }

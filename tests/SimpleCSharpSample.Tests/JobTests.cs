@@ -118,9 +118,17 @@ namespace SimpleCSharpSample.Tests
                 h.WaitFor("\r\nMARK1\r\n");
                 Assert.Equal("eStarted", h.State);
 
+                // Register Failed and In Call reach their own branches, not Register and Call.
+                h.Send("WPNOTIFICATION,STATUS,-1,Registered.,me,srv,,,\r\nWPNOTIFICATION,STATUS,0,Register Failed,me,srv,,,\r\n");
+                h.WaitFor("REGISTER FAILED");
+                Assert.Equal(0, h.Count("REGISTERING..."));
+                Assert.Equal("eRegistered", h.State);
+
                 h.Send("WPNOTIFICATION,STATUS,-1,Ringing,alice,srv,2,,\r\n");
                 h.WaitFor("INCOMING CALL FROM ALICE ...");
                 Assert.Equal("eCallRingingIncoming", h.State);
+                h.Send("WPNOTIFICATION,STATUS,0,In Call,alice,srv,,,\r\n");
+                h.WaitFor("CALL CONNECTED. SPEAKING.");
 
                 h.Send("WPNOTIFICATION,EVENT,Dtmf sent [ep: 3]\r\n");
                 h.Send("WPNOTIFICATION,CHAT,0,bob,hi, there\r\n");
