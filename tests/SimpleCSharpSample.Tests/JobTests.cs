@@ -29,13 +29,13 @@ namespace SimpleCSharpSample.Tests
         }
 
         [Fact]
-        public void Start_without_server_returns_false_and_reports_the_error()
+        public async Task Start_without_server_returns_false_and_reports_the_error()
         {
             using (SampleHarness h = new SampleHarness(listen: false))
             {
                 Task<object> start = Task.Run(() => h.Invoke("Start"));
-                Assert.True(start.Wait(5000), "Start did not return");
-                Assert.False((bool)start.Result);
+                Assert.Same(start, await Task.WhenAny(start, Task.Delay(5000)));
+                Assert.False((bool)await start);
                 h.WaitFor("ERROR on TCP connect");
             }
         }
