@@ -456,7 +456,7 @@ loglevel=5
                 else if (eventtext.IndexOf("Starting Call") >= 0)
                     SetState(EState.eCallInit);
                 else if (eventtext.IndexOf("CallDisconnect") >= 0)
-                    SetState(EState.eCallInit);
+                    SetState(EState.eCallFinished);
                 else if (eventtext.IndexOf("Call Initiated") >= 0)
                     SetState(EState.eCallInit);
                 else if (eventtext.IndexOf("Call Finished") >= 0)
@@ -871,7 +871,7 @@ loglevel=5
             catch (Exception ex)
             {
                 Console.WriteLine("ERROR on TCP send " + ex.ToString());
-                if (++tcpsubserrors < 10)
+                if (!tcpdisconnecting && ++tcpsubserrors < 10)
                 {
                     //try to reconnect
                     Console.WriteLine("Try to reconnect (" + tcpsubserrors + ") ...");

@@ -118,7 +118,8 @@ namespace SimpleCSharpSample.Tests
                 h.WaitFor("\r\nMARK1\r\n");
                 Assert.Equal("eStarted", h.State);
 
-                // Register Failed and In Call reach their own branches, not Register and Call.
+                // Register Failed, In Call and Incoming Call reach their own branches, not Register
+                // and Call.
                 h.Send("WPNOTIFICATION,STATUS,-1,Registered.,me,srv,,,\r\nWPNOTIFICATION,STATUS,0,Register Failed,me,srv,,,\r\n");
                 h.WaitFor("REGISTER FAILED");
                 Assert.Equal(0, h.Count("REGISTERING..."));
@@ -129,6 +130,8 @@ namespace SimpleCSharpSample.Tests
                 Assert.Equal("eCallRingingIncoming", h.State);
                 h.Send("WPNOTIFICATION,STATUS,0,In Call,alice,srv,,,\r\n");
                 h.WaitFor("CALL CONNECTED. SPEAKING.");
+                h.Send("WPNOTIFICATION,STATUS,0,Incoming Call,carol,srv,,,\r\n");
+                h.WaitFor("INCOMING CALL...", 2);
 
                 h.Send("WPNOTIFICATION,EVENT,Dtmf sent [ep: 3]\r\n");
                 h.Send("WPNOTIFICATION,CHAT,0,bob,hi, there\r\n");
