@@ -718,7 +718,7 @@ loglevel=5
         {
         	try
             {
-                tcpclient.BeginReceive(tcprecvbuff, 0, tcprecvbuffsize, 0, new AsyncCallback(TCPReceiveCallback), null);
+                tcpclient.BeginReceive(tcprecvbuff, 0, tcprecvbuffsize, SocketFlags.None, new AsyncCallback(TCPReceiveCallback), null);
             }
             catch (Exception ex)
             {
@@ -783,7 +783,7 @@ loglevel=5
 
 
                     //always post a read, to not let the receive window of the socket cloase and block everything.
-                    tcpclient.BeginReceive(tcprecvbuff, 0, tcprecvbuffsize, 0, //0 to read all available buffer 
+                    tcpclient.BeginReceive(tcprecvbuff, 0, tcprecvbuffsize, SocketFlags.None,
                         new AsyncCallback(TCPReceiveCallback), null);
 
                     // A successful read resets the error count, so a later fault gets a fresh set
@@ -840,7 +840,7 @@ loglevel=5
 
                 // True only means the send was queued. Completion and errors are reported later in
                 // TCPSendCallback.
-                tcpclient.BeginSend(byteData, 0, byteData.Length, 0, new AsyncCallback(TCPSendCallback), tcpclient);
+                tcpclient.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(TCPSendCallback), tcpclient);
                 return true;
             }
             catch (Exception ex)
