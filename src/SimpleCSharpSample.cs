@@ -864,7 +864,7 @@ loglevel=5
         {
             try
             {
-                int bytesSent = tcpclient.EndSend(ar);
+                tcpclient.EndSend(ar);
                 // A completed send counts as proof of a working link, so the error count is reset.
                 tcpsubserrors = 0;
             }
